@@ -1,9 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using System.Collections.Generic;
+using System.Diagnostics;
 using UiPathSLHook;
 
 namespace SLHook {
@@ -62,6 +61,7 @@ namespace SLHook {
         }
 
         private void DumpOne<T>(String name, T value) {
+            Debugger.Log(0, "SLHook: Info: ", name + ": " + value);
         }
     }
 }
