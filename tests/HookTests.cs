@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Messaging;
 using SLHook;
-using UiPathSLHook;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -82,20 +83,20 @@ namespace Tests
         // Sends [1, type, pid, args...] to this test's hook.
         private String Ask(int type, params object[] args)
         {
-            JsonArray request = new JsonArray { 1, type, pid };
+            List<object> request = new List<object> { 1, type, pid };
             request.AddRange(args);
-            return Send(pid, request.ToString());
+            return Send(pid, JsonSerializer.Serialize(request));
         }
 
-        private JsonArray AskArray(int type, params object[] args)
+        private JsonElement AskArray(int type, params object[] args)
         {
-            return (JsonArray)SimpleJson.DeserializeObject(Ask(type, args));
+            return JsonDocument.Parse(Ask(type, args)).RootElement;
         }
 
         // The id of the first element with that name, anywhere.
         private String Id(String name)
         {
-            return (String)AskArray(8, "", "", name, "", 1, true)[3];
+            return AskArray(8, "", "", name, "", 1, true)[3].GetString();
         }
 
         private static String CaptureError(Action action)
@@ -192,21 +193,21 @@ namespace Tests
         {
             String panelId = Id("panel");
             Assert.Equal("[1,0,\"" + panelId + "\"]", Ask(6, Id("innerButton")));
-            String rootId = (String)AskArray(6, panelId)[2];
+            String rootId = AskArray(6, panelId)[2].GetString();
             Assert.Equal("[1,0,\"\"]", Ask(6, rootId));
         }
 
         [Fact]
         public void Ancestry_ListsParentsAndTheNearestNamedOne()
         {
-            String captionId = (String)AskArray(8, "", "TextBlock", "", "Inner", 1, true)[3];
-            JsonArray reply = AskArray(17, captionId);
-            Assert.Equal(8, reply.Count);
-            Assert.Equal(3L, reply[2]);
-            Assert.Equal(Id("innerButton"), reply[3]);
-            Assert.Equal(Id("panel"), reply[4]);
-            Assert.Equal(1L, reply[6]);
-            Assert.Equal(0L, reply[7]);
+            String captionId = AskArray(8, "", "TextBlock", "", "Inner", 1, true)[3].GetString();
+            JsonElement reply = AskArray(17, captionId);
+            Assert.Equal(8, reply.GetArrayLength());
+            Assert.Equal(3, reply[2].GetInt32());
+            Assert.Equal(Id("innerButton"), reply[3].GetString());
+            Assert.Equal(Id("panel"), reply[4].GetString());
+            Assert.Equal(1, reply[6].GetInt32());
+            Assert.Equal(0, reply[7].GetInt32());
         }
 
         [Fact]
@@ -218,9 +219,9 @@ namespace Tests
         [Fact]
         public void IdInfo_CountsLookAlikesAndEnsuresUniqueness()
         {
-            JsonArray same = AskArray(8, "", "Button", "", "Same", -1, true);
-            String first = (String)same[3];
-            String second = (String)same[8];
+            JsonElement same = AskArray(8, "", "Button", "", "Same", -1, true);
+            String first = same[3].GetString();
+            String second = same[8].GetString();
             Assert.Equal("[1,0,\"Button\",\"\",\"Same\",0]", Ask(7, first, "", 1, false));
             Assert.Equal("[1,0,\"Button\",\"\",\"Same\",1]", Ask(7, first, "", 1, true));
             Assert.Equal("[1,0,\"Button\",\"\",\"Same\",2]", Ask(7, second, "", 1, false));
@@ -235,11 +236,11 @@ namespace Tests
         [Fact]
         public void Find_TakesNthAllChildrenOrDescendantsAndOpenPopups()
         {
-            Assert.Equal(140L, AskArray(8, "", "Button", "", "Same", 2, true)[4]);
-            Assert.Equal(5L, AskArray(8, "", "Button", "", "", -1, true)[2]);
+            Assert.Equal(140, AskArray(8, "", "Button", "", "Same", 2, true)[4].GetInt32());
+            Assert.Equal(5, AskArray(8, "", "Button", "", "", -1, true)[2].GetInt32());
             String panelId = Id("panel");
-            Assert.Equal(1L, AskArray(8, panelId, "TextBlock", "", "", -1, true)[2]);
-            Assert.Equal(0L, AskArray(8, panelId, "TextBlock", "", "", -1, false)[2]);
+            Assert.Equal(1, AskArray(8, panelId, "TextBlock", "", "", -1, true)[2].GetInt32());
+            Assert.Equal(0, AskArray(8, panelId, "TextBlock", "", "", -1, false)[2].GetInt32());
             Assert.Equal("[1,0,1,\"" + Id("popupButton") + "\",160,100,210,120]", Ask(8, "", "", "popupButton", "", 1, true));
         }
 
