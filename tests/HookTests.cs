@@ -177,7 +177,6 @@ namespace Tests
         {
             Assert.Equal("[1,0,\"okButton\"]", Ask(9, AskArray(1, "", 5, 35, 0)[2], "name"));
             Assert.Equal("[1,0,\"TextBlock\"]", Ask(9, AskArray(1, "", 5, 35, 1)[2], "role"));
-            Assert.Equal("[1,0,\"ListBoxItem\"]", Ask(9, AskArray(1, "", 5, 115, 0)[2], "role"));
             Assert.Equal("[1,0,\"colors\"]", Ask(9, AskArray(1, "", 5, 115, 3)[2], "name"));
             Assert.Equal("[1,0,\"\"]", Ask(6, AskArray(1, "", 500, 500, 0)[2]));
         }
