@@ -697,6 +697,7 @@ namespace SLHook
                 return resultArr;
             }
 
+            bool found = false;
             IEnumerable<AutomationPeer> children = peer.GetChildren();
             foreach (AutomationPeer child in children)
             {
@@ -707,12 +708,15 @@ namespace SLHook
                     {
                         if (!itemPrv.IsSelected)
                             itemPrv.Select();
+                        found = true;
                         break;
                     }
                 }
             }
 
-            resultArr.Add(SLB_NOERR);
+            if (!found)
+                DTError("Cannot find item: " + strItem);
+            resultArr.Add(found ? SLB_NOERR : SLB_OP_NOT_SUPPORTED);
             return resultArr;
         }
 

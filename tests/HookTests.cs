@@ -304,6 +304,7 @@ namespace Tests
             String colorsId = Id("colors");
             Assert.Equal("[1,0]", Ask(16, colorsId, "Gr*"));
             Assert.Equal("[1,0,1,\"Green\"]", Ask(15, colorsId, true));
+            Assert.Equal("[1,-14]", Ask(16, colorsId, "Purple"));
         }
 
         [Fact]
