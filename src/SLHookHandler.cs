@@ -282,7 +282,7 @@ namespace SLHook
             string elemName = (string)(arr[4]);
             string elemWildcardTxt = (string)(arr[5]);
             long idx = (long)arr[6];
-            Boolean bn = (Boolean)arr[7];
+            Boolean nonImmediateMode = (Boolean)arr[7];
 
             bool findAllMatches = idx < 0;   // idx < 0 => return all matches 
             if (idx == 0)  // 0 too means find first match
@@ -341,7 +341,7 @@ namespace SLHook
                 return true;
             };
 
-            if (bn)     // Non-immediate mode
+            if (nonImmediateMode)     // Non-immediate mode
             {
                 if (parentElem == null)  // Search on all graph
                 {
@@ -930,7 +930,7 @@ namespace SLHook
             bool unique = true;
             // Reminder: all elements inside open Popup's ar l expanded on a separate tree, not related to normal Children element
 
-            VisitElement droper = delegate(DependencyObject de)
+            VisitElement browseProc = delegate(DependencyObject de)
             {
                 if (skipFirstElement)
                 {
@@ -963,13 +963,13 @@ namespace SLHook
                 return true;
             };
 
-            BrowseHierarchy(parentElem, droper);
+            BrowseHierarchy(parentElem, browseProc);
 
             if (searchPopups && !found)
             {
                 foreach (Popup popup in VisualTreeHelper.GetOpenPopups())
                 {
-                    BrowseHierarchy(popup.Child, droper);
+                    BrowseHierarchy(popup.Child, browseProc);
                     if (found)
                         break;
                 }
@@ -1153,19 +1153,19 @@ namespace SLHook
         private string GetTextContent(UIElement elem, Boolean truncate)
         {
             string text = "";
-            var dig = new VisitElement(de =>
+            var browseProc = new VisitElement(de =>
             {
-                TextBlock cle = de as TextBlock;
-                if (cle != null && !string.IsNullOrEmpty(cle.Text))
+                TextBlock textBlock = de as TextBlock;
+                if (textBlock != null && !string.IsNullOrEmpty(textBlock.Text))
                 {
                     text += " ";
-                    text += cle.Text;
+                    text += textBlock.Text;
                 }
 
                 return true;
             });
 
-            BrowseHierarchy(elem, dig);
+            BrowseHierarchy(elem, browseProc);
             if (!string.IsNullOrEmpty(text))
                 text = text.Remove(0, 1);
             text = text.Trim();
