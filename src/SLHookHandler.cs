@@ -1,5 +1,3 @@
-using page = System.Windows.Browser;
-
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -1283,7 +1281,7 @@ namespace SLHook
 
         static public void WriteMessageToDebugConsole(string category, string message)
         {
-            HtmlWindow window = page.HtmlPage.Window;
+            HtmlWindow window = HtmlPage.Window;
 
             if ((bool)window.Eval("'undefined' != typeof(console)  &&  'undefined' != typeof(console.log)"))
             {
