@@ -197,7 +197,7 @@ namespace SLHook
         {
             int x = (int)((long)arr[3]);
             int y = (int)((long)arr[4]);
-            ElementPurpose elementPurpose = (ElementPurpose)(int)((long)arr[5]);
+            ElementPurpose elementPurpose = (ElementPurpose)(long)arr[5];
 
             Point pt = new Point(x, y);
             UIElement elem = HitTestPopupElem(pt, elementPurpose);
@@ -447,7 +447,7 @@ namespace SLHook
 
             if (!String.IsNullOrWhiteSpace(parentElemIDStr))
             {
-                long parentElemID = Convert.ToInt32(parentElemIDStr); ;
+                long parentElemID = Convert.ToInt32(parentElemIDStr);
 
                 parentElem = GetElementByID(parentElemID);
                 if (parentElem == null)
@@ -1012,7 +1012,7 @@ namespace SLHook
                 foreach (Popup popup in VisualTreeHelper.GetOpenPopups())
                 {
                     if (!visit(popup.Child))
-                        return false;;
+                        return false;
                 }
                 return false;
             }
